@@ -34,6 +34,15 @@ namespace ZennoLix.Localization
         // 保留英文语言包数据作为翻译词典中没有的字符串的默认值
         private Dictionary<string, string> _dicDefaultLanguage = new Dictionary<string, string>();
 
+        // The default assembly and dictionary that a target names for its keys.
+        public static readonly DependencyProperty DefaultAssemblyProperty = DependencyProperty.RegisterAttached("DefaultAssembly", typeof(string), typeof(CSVLocalizationProvider), new PropertyMetadata(null));
+        public static readonly DependencyProperty DefaultDictionaryProperty = DependencyProperty.RegisterAttached("DefaultDictionary", typeof(string), typeof(CSVLocalizationProvider), new PropertyMetadata(null));
+
+        public static string GetDefaultAssembly(DependencyObject obj) { return (string)obj.GetValue(DefaultAssemblyProperty); }
+        public static void SetDefaultAssembly(DependencyObject obj, string value) { obj.SetValue(DefaultAssemblyProperty, value); }
+        public static string GetDefaultDictionary(DependencyObject obj) { return (string)obj.GetValue(DefaultDictionaryProperty); }
+        public static void SetDefaultDictionary(DependencyObject obj, string value) { obj.SetValue(DefaultDictionaryProperty, value); }
+
         //
         // 构造
         //
@@ -156,13 +165,13 @@ namespace ZennoLix.Localization
         protected string GetAssembly(DependencyObject target)
         {
             if (target == null) { return null; }
-            return ParentChangedNotifierHelper.GetValueOrRegisterParentNotifier(target, CSVEmbeddedLocalizationProvider.DefaultAssemblyProperty, ParentChangedAction, this.parentNotifiers);
+            return ParentChangedNotifierHelper.GetValueOrRegisterParentNotifier(target, CSVLocalizationProvider.DefaultAssemblyProperty, ParentChangedAction, this.parentNotifiers);
         }
 
         protected string GetDictionary(DependencyObject target)
         {
             if (target == null) { return null; }
-            return ParentChangedNotifierHelper.GetValueOrRegisterParentNotifier(target, CSVEmbeddedLocalizationProvider.DefaultDictionaryProperty, ParentChangedAction, this.parentNotifiers);
+            return ParentChangedNotifierHelper.GetValueOrRegisterParentNotifier(target, CSVLocalizationProvider.DefaultDictionaryProperty, ParentChangedAction, this.parentNotifiers);
         }
 
         private void ParentChangedAction(DependencyObject obj)
