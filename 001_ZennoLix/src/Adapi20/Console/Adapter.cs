@@ -703,6 +703,10 @@ namespace ZennoLix.Adapi20.Console
                 {
                     return false;
                 }
+                if (!_post_fallback_to_wan())
+                {
+                    return false;
+                }
 
                 // The new start-up setting only takes effect once the player is switched to start
                 // mode.
