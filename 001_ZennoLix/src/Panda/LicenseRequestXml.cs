@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 namespace ZennoLix.Panda
 {
     [XmlRoot(ElementName = "licenseRequest", Namespace = "http://schemas.adfotain.org/manager-express-1.0")]
-    class LicenseRequestXml
+    public class LicenseRequestXml
     {
         public const string Namespace = "http://schemas.adfotain.org/manager-express-1.0";
 

@@ -118,7 +118,7 @@ namespace ZennoLix.Panda
                 m_LicenseFile.Refresh();
                 if(m_LicenseFile.Exists)
                 {
-                    LicenseXml xml = ZennoLix.Utility.Xml.DeserializeToObject(typeof(LicenseXml), m_LicenseFile) as LicenseXml;
+                    LicenseRequestXml xml = ZennoLix.Utility.Xml.DeserializeToObject(typeof(LicenseRequestXml), m_LicenseFile) as LicenseRequestXml;
 
                     if (xml == null)
                     {
@@ -265,7 +265,7 @@ namespace ZennoLix.Panda
 
         private void _backgroundworker_dowork(object sender, DoWorkEventArgs e)
         {
-            LicenseXml m_XmlReq = new LicenseXml();
+            LicenseRequestXml m_XmlReq = new LicenseRequestXml();
             m_XmlReq.Coa = m_Coa;
 
             // Save license

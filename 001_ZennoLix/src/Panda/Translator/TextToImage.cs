@@ -16,7 +16,7 @@ namespace ZennoLix.Panda.Translator
     {
         const int g_Ratio = 2;
         const double g_RatioWordCount = 3.4d;
-        const string g_CJKUnicode = "[\\u2E80-\\u9FBB\\uF900-\\uFAD9\\u20000-\\u2FA1D]";
+        const string g_CJKUnicode = "[\\u2E80-\\u9FBB\\uF900-\\uFAD9]|[\\uD840-\\uD87E][\\uDC00-\\uDFFF]";
         const double g_FastCrawlCharactersPerSecond = 3.3d;
         const double g_NormalCrawlCharactersPerSecond = 2.25d;
         const double g_SlowCrawlCharactersPerSecond = 1.4d;

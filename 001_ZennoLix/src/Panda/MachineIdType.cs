@@ -1,0 +1,10 @@
+namespace ZennoLix.Panda
+{
+    public enum MachineIdType
+    {
+        Unknown,
+        Windows,
+        MotherBoard,
+        CPU,
+    }
+}
