@@ -78,12 +78,8 @@ namespace ZennoLix.Weblib
 					AggregateException ae = ex as AggregateException;
 					if (ae.InnerExceptions != null)
 					{
-						foreach (Exception e in ae.InnerExceptions)
-						{
-							// This line already joins all inner exceptions, and the loop around it
-							// repeats that once per inner exception.
-							sb.AppendLine(string.Join("\r\n==\r\n", ae.InnerExceptions.Select((ee) => GetExceptionMessages(ee))));
-						}
+						// The inner exceptions are joined once, one block each.
+						sb.AppendLine(string.Join("\r\n==\r\n", ae.InnerExceptions.Select((ee) => GetExceptionMessages(ee))));
 						return sb.ToString();
 					}
 					else if (ae.InnerException != null)

@@ -11,7 +11,7 @@ namespace ZennoLix.Weblib.ZennoLixCare
     /// <summary>
     /// Set virtual device task
     /// </summary>
-    internal class SetVirtualDeviceTaskAdapter : SAWebServiceAdapter<System.DBNull, SetVirtualDeviceTaskAdapter>
+    internal class SetVirtualDeviceTaskAdapter : SAWebServiceAdapter<System.DBNull, SetVirtualDeviceTaskAdapter.SetVirtualDeviceTaskResponse>
     {
         /// <summary>
         /// Parsed reply of the task call; its data carries the ID the service assigns to the new

@@ -1,4 +1,4 @@
-using ZennoLixCare;
+using ZennoLix.Weblib.ZennoLixCare;
 using System;
 using System.Net.Http;
 
