@@ -13,14 +13,18 @@ namespace ZennoLix.Weblib
 		/// </summary>
 		internal static readonly int DefaultWebRequestTimeout = 10 * 1000;
 
-		internal static readonly ushort SignagePort = 80;
+		/// <summary>
+		/// The signage service's port: the environment variable ZENNOLIX_SIGNAGE_PORT, else 80.
+		/// </summary>
+		internal static ushort SignagePort { get { return ushort.Parse(System.Environment.GetEnvironmentVariable("ZENNOLIX_SIGNAGE_PORT") ?? "80"); } }
 		internal static readonly string SignV2 = "/v2stream";
 		internal static readonly string SignSwap = "/v2stream_sanw";
 
 		/// <summary>
-		/// Host name only; scheme and port are held separately on each request.
+		/// Host name only; scheme and port are held separately on each request. The environment
+		/// variable ZENNOLIX_SIGNAGE_ADDRESS points it at another host.
 		/// </summary>
-		internal static readonly string SignageAddress = "api.service.example";
+		internal static string SignageAddress { get { return System.Environment.GetEnvironmentVariable("ZENNOLIX_SIGNAGE_ADDRESS") ?? "api.service.example"; } }
 
 		/// <summary>
 		/// Endpoint paths are built from the two base prefixes, e.g. "/v2stream/networks" and

@@ -1,7 +1,7 @@
 // Stand-in for the cloud care service that the ZennoLix.Weblib adapters call. It answers their paths
 // on 127.0.0.1 in the service's reply envelope, keeps the tokens it issues, security data and tasks
 // in memory, and reads supers, applications, accounts, users, virtual devices and licences from
-// care.json beside it.
+// care.json beside it. It also answers the signage web service's network query from the same file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -79,6 +79,7 @@ namespace CareStandIn
             }
             int status = 200;
             var reply = new JObject { ["code"] = 0, ["message"] = "ok", ["data"] = null };
+            JToken answer = reply;
             try
             {
                 string body;
@@ -89,6 +90,11 @@ namespace CareStandIn
                 lock (gate)
                 {
                     reply["data"] = Route(context.Request, body.Length > 0 ? JToken.Parse(body) : new JObject(), reply);
+                }
+                if (context.Request.Url.AbsolutePath == "/v2stream/networks")
+                {
+                    // The signage web service answers with the bare list, not in the envelope.
+                    answer = reply["data"];
                 }
             }
             catch (Failure failure)
@@ -105,7 +111,7 @@ namespace CareStandIn
             }
             try
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString(Formatting.None));
+                byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
                 context.Response.StatusCode = status;
                 context.Response.ContentType = "application/json";
                 context.Response.ContentLength64 = bytes.Length;
@@ -155,6 +161,9 @@ namespace CareStandIn
                 case "POST v1/licenseKeys/assignee":
                     Caller(request, "user");
                     return new JArray(body["assigneeList"].Select(a => new JObject { ["assignee"] = a, ["licenses"] = Device((string)a["virtualDeviceID"], null)["licenses"] }));
+                case "GET v2stream/networks":
+                    string signageAccount = request.QueryString["account"];
+                    return new JArray(data["signageNetworks"].Where(n => (string)n["account"] == signageAccount));
                 case "POST v1/licenseKeys/owner":
                     Caller(request, "user");
                     return new JArray(body["ownerList"].Select(o => new JObject { ["owner"] = o, ["licenses"] = Find("accounts", a => a["accountID"].Equals(o["accountID"]))["licenses"] }));

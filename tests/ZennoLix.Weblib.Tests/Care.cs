@@ -10,7 +10,7 @@ namespace ZennoLix.Weblib.Tests
 {
     /// <summary>
     /// One care service stand-in for the whole test run, on a free port of 127.0.0.1, with the
-    /// care service setting pointed at it.
+    /// care service and signage service settings pointed at it.
     /// </summary>
     internal static class Care
     {
@@ -22,6 +22,8 @@ namespace ZennoLix.Weblib.Tests
             Port = FreePort();
             Server = CareServer.Start(Port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "care.json"));
             Environment.SetEnvironmentVariable(ZennoLixCareConstants.SERVER_SETTING, "http://127.0.0.1:" + Port + "/");
+            Environment.SetEnvironmentVariable("ZENNOLIX_SIGNAGE_ADDRESS", "127.0.0.1");
+            Environment.SetEnvironmentVariable("ZENNOLIX_SIGNAGE_PORT", Port.ToString());
         }
 
         public static int FreePort()
