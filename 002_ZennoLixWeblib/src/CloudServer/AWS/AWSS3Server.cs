@@ -98,7 +98,7 @@ namespace ZennoLix.Weblib.CloudServer.AWS
             // deserialization.
             set {
                 try {
-                    if (!string.IsNullOrEmpty(value))
+                    if (!string.IsNullOrEmpty(value) && RegionEndpoint.EnumerableAllRegions.Any(r => r.SystemName == value))
                     {
                         BucketRegion = RegionEndpoint.GetBySystemName(value);
                     }
