@@ -55,8 +55,8 @@ namespace CareStandIn
             int port = args.Length > 0 ? int.Parse(args[0]) : 8090;
             using (Start(port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "care.json")))
             {
-                Console.WriteLine("Care service stand-in on http://127.0.0.1:" + port + "/ (Enter stops it)");
-                Console.ReadLine();
+                Console.WriteLine("Care service stand-in on http://127.0.0.1:" + port + "/ (Ctrl+C stops it)");
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
         }
 

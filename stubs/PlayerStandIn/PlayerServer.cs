@@ -79,8 +79,8 @@ namespace PlayerStandIn
             string factsPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "player.json");
             using (Start(port, factsPath))
             {
-                Console.WriteLine("Player stand-in on http://127.0.0.1:" + port + "/ (Enter stops it)");
-                Console.ReadLine();
+                Console.WriteLine("Player stand-in on http://127.0.0.1:" + port + "/ (Ctrl+C stops it)");
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
         }
 
@@ -267,13 +267,13 @@ namespace PlayerStandIn
         /// </summary>
         private JObject Upload(string id, HttpListenerRequest request, ref int status)
         {
+            string boundary = request.ContentType.Substring(request.ContentType.IndexOf("boundary=", StringComparison.Ordinal) + 9);
+            Dictionary<string, byte[]> parts = ReadMultipart(ReadBytes(request), boundary);
             StoredFile stored;
             if (!files.TryGetValue(id, out stored))
             {
                 return Error(ref status, 404, "not_found");
             }
-            string boundary = request.ContentType.Substring(request.ContentType.IndexOf("boundary=", StringComparison.Ordinal) + 9);
-            Dictionary<string, byte[]> parts = ReadMultipart(ReadBytes(request), boundary);
             long seek = parts.ContainsKey("seek") ? long.Parse(Encoding.UTF8.GetString(parts["seek"])) : 0;
             if (seek > stored.Data.Length || !parts.ContainsKey("file"))
             {

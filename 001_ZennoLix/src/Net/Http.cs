@@ -15,8 +15,8 @@ namespace ZennoLix.Net
         private const int UploadChunkSize = 64 * 1024;
 
         /// <summary>
-        /// Posts, trying again after retryInterval milliseconds while no reply comes; the last
-        /// failure is thrown.
+        /// Posts, trying again after retryInterval milliseconds while no reply comes (the
+        /// connection failed or dropped); the last failure is thrown.
         /// </summary>
         public static HttpStatusCode Post(Uri uri, string post, int timeout, int retry, int retryInterval, ref string responseBody)
         {
@@ -26,7 +26,7 @@ namespace ZennoLix.Net
                 {
                     return _send("POST", uri, post, timeout, ref responseBody);
                 }
-                catch (WebException)
+                catch (Exception ex) when (ex is WebException || ex is IOException)
                 {
                     if (attempt >= retry) { throw; }
                     Thread.Sleep(retryInterval);
@@ -122,7 +122,7 @@ namespace ZennoLix.Net
                 {
                     return _send(method, uri, post, timeout, ref responseBody);
                 }
-                catch (WebException)
+                catch (Exception ex) when (ex is WebException || ex is IOException)
                 {
                     if (attempt >= retry)
                     {
