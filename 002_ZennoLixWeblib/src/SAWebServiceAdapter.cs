@@ -23,9 +23,7 @@ namespace ZennoLix.Weblib
 			public HttpStatusCode StatusCode { get; internal set; }
 			public bool IsSuccess { get { return StatusCode.IsSuccess(); } }
 			public TResponse Data { get; internal set; }
-			public string Content { get; internal set; }
 			public Exception Error { get; internal set; }
-			public TRequestData RequestData { get; internal set; }
 		}
 
 		/// <summary>
@@ -38,7 +36,8 @@ namespace ZennoLix.Weblib
 
 		private static async Task<SAWSResponse> SendAsync(SAWSRequest request, TRequestData requestData, string payload)
 		{
-			var result = new SAWSResponse() { RequestData = requestData };
+			var result = new SAWSResponse();
+			string content = null;
 			var uri = new UriBuilder(request.Protocal, request.Host, request.Port, request.RequestUri);
 			if (!string.IsNullOrEmpty(request.QueryString))
 			{
@@ -73,12 +72,12 @@ namespace ZennoLix.Weblib
 					using (HttpResponseMessage response = await client.SendAsync(message).ConfigureAwait(false))
 					{
 						result.StatusCode = response.StatusCode;
-						result.Content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+						content = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 					}
 				}
-				if (!string.IsNullOrEmpty(result.Content))
+				if (!string.IsNullOrEmpty(content))
 				{
-					result.Data = SAWebHelper.DeserializeFromJson<TResponse>(result.Content);
+					result.Data = SAWebHelper.DeserializeFromJson<TResponse>(content);
 				}
 			}
 			catch (Exception ex)

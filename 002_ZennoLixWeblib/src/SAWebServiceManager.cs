@@ -36,12 +36,11 @@ namespace ZennoLix.Weblib
 	/// </summary>
 	public class SAWebQueryCompleteEventArgs : EventArgs
 	{
-		public SAWebQueryCompleteEventArgs(string account, string networkID, HttpStatusCode statusCode, Exception error)
+		public SAWebQueryCompleteEventArgs(string account, string networkID, HttpStatusCode statusCode)
 		{
 			Account = account;
 			NetworkID = networkID;
 			StatusCode = statusCode;
-			Error = error;
 		}
 
 		public string Account { get; private set; }
@@ -50,7 +49,6 @@ namespace ZennoLix.Weblib
 		/// </summary>
 		public string NetworkID { get; private set; }
 		public HttpStatusCode StatusCode { get; private set; }
-		public Exception Error { get; private set; }
 	}
 
 	/// <summary>
@@ -102,7 +100,7 @@ namespace ZennoLix.Weblib
 				QueryString = SAWebHelper.GetQueryString(new[] { new KeyValuePair<string, string>("account", Uri.EscapeDataString(account ?? string.Empty)) }),
 			}, account, null);
 			SignageNetwork network = response.IsSuccess && response.Data != null ? response.Data.FirstOrDefault((n) => n.account == account) : null;
-			OnSAWebQueryCompleted(new SAWebQueryCompleteEventArgs(account, network == null ? null : network.networkID, response.StatusCode, response.Error));
+			OnSAWebQueryCompleted(new SAWebQueryCompleteEventArgs(account, network == null ? null : network.networkID, response.StatusCode));
 			return network != null;
 		}
 

@@ -48,18 +48,18 @@ namespace PlayerStandIn
         private JObject appStart;
         private int wrongPasswords;
         private DateTime lockedUntil = DateTime.MinValue;
+        private readonly string password;
 
         public JObject AppStart { get { lock (gate) { return appStart; } } }
         public JObject Fallback { get; private set; }
         public string Mode { get; private set; }
         public string InstalledUpdate { get; private set; }
         public bool AutoStartDisabled { get { lock (gate) { return (bool)settings["disableAutoStart"]; } } }
-        public string Password { get; set; }
 
         private PlayerServer(int port, JObject facts)
         {
             this.facts = facts;
-            Password = (string)facts["password"] ?? string.Empty;
+            password = (string)facts["password"] ?? string.Empty;
             userPref = (JObject)facts["userPref"].DeepClone();
             appStart = (JObject)facts["appStart"].DeepClone();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -231,11 +231,11 @@ namespace PlayerStandIn
                 locked["retry_timeout"] = (int)Math.Ceiling((lockedUntil - DateTime.UtcNow).TotalSeconds);
                 return locked;
             }
-            string password = form["password"] ?? string.Empty;
-            if (Password.Length > 0 && password != Password)
+            string given = form["password"] ?? string.Empty;
+            if (password.Length > 0 && given != password)
             {
                 // Only a password that was given counts towards the lockout.
-                if (password.Length > 0 && ++wrongPasswords >= (int)facts["maxWrongPasswords"])
+                if (given.Length > 0 && ++wrongPasswords >= (int)facts["maxWrongPasswords"])
                 {
                     wrongPasswords = 0;
                     lockedUntil = DateTime.UtcNow.AddSeconds((int)facts["lockoutSeconds"]);

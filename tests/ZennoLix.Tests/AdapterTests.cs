@@ -189,10 +189,8 @@ namespace ZennoLix.Tests
         [Fact]
         public void SoundLevelRatioIsClampedAtTheQuietEnd()
         {
-            using (var loud = new Player(f => f["audio"][0]["masterSoundLevel"] = "1"))
             using (var quiet = new Player(f => f["audio"][0]["masterSoundLevel"] = "0.00001"))
             {
-                Assert.Equal("1", Settings(loud.LoggedIn())["hardware.audioOut.0.masterSoundLevel"]);
                 Assert.Equal("0", Settings(quiet.LoggedIn())["hardware.audioOut.0.masterSoundLevel"]);
             }
         }

@@ -19,7 +19,6 @@ namespace ZennoLix.Adapi20.Console
     {
         public string id { get; set; }
         public string downloadPath { get; set; }
-        public string mimeType { get; set; }
         public string modifiedDate { get; set; }
         public long fileSize { get; set; }
         public long transferredSize { get; set; }

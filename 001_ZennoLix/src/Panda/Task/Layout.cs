@@ -14,11 +14,9 @@ namespace ZennoLix.Panda.Task
 
         public Region(Rectangle bounds)
         {
-            UUID = Guid.NewGuid();
             Bounds = bounds;
         }
 
-        public Guid UUID { get; private set; }
         public Rectangle Bounds { get; internal set; }
         public Size Size { get { return Bounds.Size; } }
 
@@ -50,12 +48,10 @@ namespace ZennoLix.Panda.Task
 
         public Layout(Size screenSize, int screenRotation = 0)
         {
-            UUID = Guid.NewGuid();
             ScreenSize = screenSize;
             ScreenRotation = screenRotation;
         }
 
-        public Guid UUID { get; private set; }
         public Size ScreenSize { get; private set; }
         public int ScreenRotation { get; private set; }
 
@@ -97,7 +93,7 @@ namespace ZennoLix.Panda.Task
 
         internal Layout Copy(Dictionary<Region, Region> regionCopies)
         {
-            var copy = new Layout(ScreenSize, ScreenRotation) { UUID = UUID };
+            var copy = new Layout(ScreenSize, ScreenRotation);
             foreach (Region region in regions)
             {
                 Region regionCopy = region.Copy();
