@@ -141,6 +141,7 @@ namespace ZennoLix.Tests
             Assert.Equal(90, source.LayoutPool.Layouts.Single().ScreenRotation);
             Assert.Equal(new Rectangle(0, 0, 1920, 200), Child(source).Region.Bounds);
             Assert.Equal(img, ((ImagePlayitem)Child(source).Playlist.PlayitemsCopy[0]).Content.FilePath);
+            Assert.Null(((InternalPlayitem)Child(source).Playlist.PlayitemsCopy[1]).GetMetaValue("rotate"));
         }
 
         [Fact]

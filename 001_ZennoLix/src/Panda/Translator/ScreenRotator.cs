@@ -92,11 +92,13 @@ namespace ZennoLix.Panda.Translator
                     // Filter Image Playitem
                     if (playitem.Type != PlayitemType.Image)
                     {
+                        Task.Playitem added = playlist.AddPlayitem(playitem);
+
                         #region Widget rotate
 
                         if (playitem.Type == PlayitemType.Internal)
                         {
-                            Task.InternalPlayitem ip = playitem as Task.InternalPlayitem;
+                            Task.InternalPlayitem ip = added as Task.InternalPlayitem;
                             if (ip.InternalPlayitemType == InternalPlayitemType.Widget)
                             {
                                 string rotate_val = string.Empty;
@@ -116,7 +118,6 @@ namespace ZennoLix.Panda.Translator
 
                         #endregion
 
-                        playlist.AddPlayitem(playitem);
                         continue;
                     }
 
