@@ -140,14 +140,14 @@ namespace CareStandIn
                     application = Find("applications", a => a["applicationID"].Equals(body["applicationID"]));
                     return new JObject { ["applicationID"] = application["applicationID"], ["applicationToken"] = Issue("application", application) };
                 case "POST v1/tokens/user":
-                    Find("applications", a => a["applicationID"].Equals(body["applicationID"]));
+                    application = Find("applications", a => a["applicationID"].Equals(body["applicationID"]));
                     JObject account = Find("accounts", a => a["accountName"].Equals(body["accountName"]));
                     JObject user = Find(account, "users", u => u["userName"].Equals(body["userName"]) && u["userPassword"].Equals(body["userPassword"]));
-                    return UserToken(account, user);
+                    return UserToken(application, account, user);
                 case "POST v1/supers/users/token":
                     Caller(request, "super");
                     account = Find("accounts", a => a["accountID"].Equals(body["accountID"]) && a["accountName"].Equals(body["accountName"]));
-                    return UserToken(account, Find(account, "users", u => u["userName"].Equals(body["userName"])));
+                    return UserToken((JObject)data["applications"][0], account, Find(account, "users", u => u["userName"].Equals(body["userName"])));
                 case "GET v1/supers/accounts":
                     Caller(request, "super");
                     return new JArray(data["accounts"].Select(a => new JObject { ["accountName"] = a["accountName"], ["accountID"] = a["accountID"] }));
@@ -204,13 +204,16 @@ namespace CareStandIn
             task["virtualDevicePairedID"] = device["virtualDevicePairedID"];
             task["taskAction"] = action;
             task["taskStatusCode"] = "pending";
+            task["taskResourceData"] = body["resourceData"];
+            task["issueDateTime"] = DateTime.UtcNow;
+            if (body["expiredStartTimestamp"] != null) { task["expiredStartDateTime"] = DateTimeOffset.FromUnixTimeSeconds((long)body["expiredStartTimestamp"]).UtcDateTime; }
             Tasks.Add(task);
             return task;
         }
 
-        private JObject UserToken(JObject account, JObject user)
+        private JObject UserToken(JObject application, JObject account, JObject user)
         {
-            var owner = new JObject { ["applicationID"] = data["applications"][0]["applicationID"], ["accountID"] = account["accountID"], ["userID"] = user["userID"] };
+            var owner = new JObject { ["applicationID"] = application["applicationID"], ["accountID"] = account["accountID"], ["userID"] = user["userID"] };
             var reply = (JObject)owner.DeepClone();
             reply["token"] = Issue("user", owner);
             return reply;

@@ -222,14 +222,27 @@ namespace ZennoLix.Tests
         }
 
         [Fact]
-        public void ALongLineIsPagedInTheFittedFont()
+        public void ALongLineIsPagedInWholeLines()
         {
-            string text = Text("news.txt", "one two three four five six seven eight nine ten eleven twelve");
-            Schedule source = Build(new Rectangle(0, 0, 200, 40), 0, text);
+            string text = Text("news.txt", "Soup of the day: pumpkin and ginger");
+            Schedule source = Build(new Rectangle(0, 0, 640, 160), 0, text, text);
+            Child(source).Playlist.PlayitemsCopy.Cast<TextPlayitem>().Last().Effect = TextEffect.Scroll;
             Schedule result = Translate(new TextToImage(), source, DeviceHardwareFamily.SMP864X, TextConvent.Image, new WidgetProfile());
             var pages = Child(result).Playlist.PlayitemsCopy.Cast<ImagePlayitem>().ToArray();
-            Assert.InRange(pages.Length, 2, 12);
-            Assert.All(pages, p => Assert.Equal(new Size(200, 40), SizeOf(p.Content.FilePath)));
+            Assert.InRange(pages.Length, 4, 16);
+            Assert.Contains(pages, p => p.Animation.Attribute == AnimationAttribute.Top);
+            foreach (var page in pages)
+            {
+                // Each page's text lies wholly inside it: its first and last rows are background.
+                using (var bmp = new Bitmap(page.Content.FilePath))
+                {
+                    Assert.Equal(new Size(640, 160 * (page.Animation.Attribute == AnimationAttribute.Top ? 2 : 1)), bmp.Size);
+                    foreach (int y in new[] { 0, 159, 160, bmp.Height - 1 }.Where(y => y < bmp.Height))
+                    {
+                        for (int x = 0; x < bmp.Width; x++) { Assert.InRange(bmp.GetPixel(x, y).GetBrightness(), 0.9f, 1f); }
+                    }
+                }
+            }
         }
     }
 }

@@ -30,6 +30,7 @@ namespace ZennoLix.Weblib.Tests
 
             var user = CreateUserTokenV1Adapter.Send("shop", "shop-pass").Data.data;
             Assert.Equal("acc-1", user.accountID);
+            Assert.Equal(ZennoLixCareConstantsV1.IADEACARE_APPLICATION_ID, user.applicationID);
             Assert.StartsWith("user-", user.token);
             var userBySuper = CreateUserTokenBySuperV1Adapter.Send("acc-2", "cafe", superToken).Data.data;
             Assert.Equal("user-2", userBySuper.userID);
@@ -95,8 +96,12 @@ namespace ZennoLix.Weblib.Tests
         [Fact]
         public void TasksGiveBackTheirIds()
         {
-            var task = SetTaskV1Adapter.Send("vd-1", "pair-1", Care.UserToken(), TaskActionID.GetScreenshotLong, retryTimes: 2).Data.data;
+            DateTime before = DateTime.UtcNow.AddSeconds(-1);
+            var task = SetTaskV1Adapter.Send("vd-1", "pair-1", Care.UserToken(), TaskActionID.GetScreenshotLong, retryTimes: 2, resourceData: "full", expiredStartTimestamp: 86400).Data.data;
             Assert.StartsWith("task-", task.taskID);
+            Assert.Equal("full", task.taskResourceData);
+            Assert.InRange(task.issueDateTime.ToUniversalTime(), before, DateTime.UtcNow);
+            Assert.Equal(new DateTime(1970, 1, 2), task.expiredStartDateTime);
             Assert.Equal("ZennoLixCare.screenshot.long", (string)Care.Server.Tasks.Single(t => (string)t["taskID"] == task.taskID)["taskAction"]);
 
             string appToken = CreateApplicationTokenV1Adapter.Send().Data.data.token;

@@ -512,6 +512,8 @@ namespace ZennoLix.Panda.Translator
 
                         case TextEffect.None:
                         case TextEffect.Scroll:
+                            // A page holds only whole lines, so a second line cut by the page edge is not drawn.
+                            sf.FormatFlags = StringFormatFlags.LineLimit;
                             while (line.Length > 0)
                             {
                                 var charactersFitted = 0;
