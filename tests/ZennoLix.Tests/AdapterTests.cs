@@ -89,6 +89,8 @@ namespace ZennoLix.Tests
                 {
                     Assert.Equal(File.ReadAllBytes(source), client.DownloadData("http://127.0.0.1:" + player.Port + "/v2/user-data/media/clip.mp4"));
                 }
+                // A name without an extension uploads too.
+                UploadNew(driver, player.WriteFile("notes", 10), "/media");
             }
         }
 
@@ -292,6 +294,13 @@ namespace ZennoLix.Tests
                 {
                     Assert.Equal(64, image.Width);
                 }
+            }
+            // A part of the system info that the player doesn't give is left out.
+            using (var player = new Player(f => f.Remove("factoryInfo")))
+            {
+                string path = Path.Combine(player.WorkDir, "info.txt");
+                Assert.True(((Adapter)player.LoggedIn()).ExportDeviceInfo(path, null));
+                Assert.Contains("[ModelName]: [SP-1080]", File.ReadAllLines(path));
             }
         }
     }

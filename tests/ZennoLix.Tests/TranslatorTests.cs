@@ -145,6 +145,34 @@ namespace ZennoLix.Tests
         }
 
         [Fact]
+        public void ScreenRotatorTurnsUpsideDownAndKeepsSameNamedImagesApart()
+        {
+            string marked = Path.Combine(Directory.CreateDirectory(Path.Combine(dir.FullName, "a")).FullName, "logo.png");
+            using (var bmp = new Bitmap(200, 100))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                g.FillRectangle(Brushes.Black, 0, 0, 40, 40);
+                bmp.Save(marked, ImageFormat.Png);
+            }
+            string other = Path.Combine(Directory.CreateDirectory(Path.Combine(dir.FullName, "b")).FullName, "logo.png");
+            using (var bmp = new Bitmap(60, 30)) { bmp.Save(other, ImageFormat.Png); }
+
+            var items = Child(Translate(new ScreenRotator(), Build(new Rectangle(0, 0, 1920, 200), 180, marked, other), DeviceHardwareFamily.SMP864X))
+                .Playlist.PlayitemsCopy.Cast<ImagePlayitem>().Select(i => i.Content.FilePath).ToArray();
+
+            Assert.NotEqual(items[0], items[1]);
+            Assert.Equal(new Size(60, 30), SizeOf(items[1]));
+            using (var turned = new Bitmap(items[0]))
+            {
+                // The black corner moves from the top left to the bottom right.
+                Assert.Equal(new Size(200, 100), turned.Size);
+                Assert.InRange(turned.GetPixel(190, 90).GetBrightness(), 0f, 0.2f);
+                Assert.InRange(turned.GetPixel(10, 10).GetBrightness(), 0.8f, 1f);
+            }
+        }
+
+        [Fact]
         public void TextToImageRendersPagesForTheDeviceFamily()
         {
             string text = Text("news.txt", "Hello world", "Second line");
@@ -212,7 +240,8 @@ namespace ZennoLix.Tests
             Assert.Equal(200 - width, crawl.Animation.ToPosition);
             Assert.Equal((width - 200) / 80, crawl.Animation.Duration);
             var scroll = Child(modern).Playlist.PlayitemsCopy.Cast<ImagePlayitem>().First(i => i.Animation.Attribute == AnimationAttribute.Top);
-            Assert.Equal((SizeOf(scroll.Content.FilePath).Height - 40) / 50, scroll.Animation.Duration);
+            // (80 - 40) px at 50 px a second takes under a second, which counts as 1.
+            Assert.Equal(1, scroll.Animation.Duration);
 
             Schedule old = Translate(new TextToImage(), source, DeviceHardwareFamily.SMP862X, TextConvent.Image, new WidgetProfile());
             var pushes = Child(old).Playlist.PlayitemsCopy.Cast<ImagePlayitem>().ToArray();

@@ -190,14 +190,13 @@ namespace ZennoLix.Adapi20.Console
             FileInfo tf = new FileInfo(source);
             if (target.Id.Equals(string.Empty))
             {
-                // Round-trip UTC format with 7 fractional digits. The format string is fixed, but
-                // the calendar and digits still come from the current culture.
-                string modifiedDate = tf.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ");
+                // Round-trip UTC format with 7 fractional digits, in the invariant culture's
+                // calendar and digits.
+                string modifiedDate = tf.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ", CultureInfo.InvariantCulture);
                 string downloadPath = Path.Combine(g_ContentUriBase, target.RelativePath);
                 string mimeType = string.Empty;
-                // Substring(1) removes the dot. A name with no extension makes GetExtension return
-                // "", so Substring(1) throws ArgumentOutOfRangeException here.
-                switch (Path.GetExtension(target.Name).ToLower().Substring(1))
+                // TrimStart removes the dot. A name with no extension gives "" and no mime type.
+                switch (Path.GetExtension(target.Name).ToLower().TrimStart('.'))
                 {
                     case "mpe":
                     case "mpeg":
@@ -361,11 +360,9 @@ namespace ZennoLix.Adapi20.Console
                     {
                         try
                         {
-                            // FirstOrDefault returns null for an empty list, and reading jhd.id on
-                            // that null throws a NullReferenceException, which none of the catches
-                            // below handle.
+                            // FirstOrDefault returns null for an empty list, which adds no pair.
                             JsonHardwareDisplay jhd = (JsonConvert.DeserializeObject<List<JsonHardwareDisplay>>(response)).FirstOrDefault();
-                            if (!String.IsNullOrEmpty(jhd.id))
+                            if (jhd != null && !String.IsNullOrEmpty(jhd.id))
                             {
                                 params_list.Add("hardware.videoOut.0.format");
                                 params_list.Add(jhd.format);
@@ -389,13 +386,13 @@ namespace ZennoLix.Adapi20.Console
                         try
                         {
                             JsonHardwareAudio jha = (JsonConvert.DeserializeObject<List<JsonHardwareAudio>>(response)).FirstOrDefault();
-                            if (!String.IsNullOrEmpty(jha.id))
+                            double level;
+                            if (jha != null && !String.IsNullOrEmpty(jha.id) && double.TryParse(jha.masterSoundLevel, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out level))
                             {
                                 params_list.Add("hardware.audioOut.0.masterSoundLevel");
-                                // The level string is parsed with the invariant culture, but the
-                                // ratio is formatted with the current culture, so the decimal
-                                // separator in the output can vary by machine.
-                                params_list.Add(_get_sound_ratio(double.Parse(jha.masterSoundLevel, CultureInfo.InvariantCulture)).ToString());
+                                // The level string is parsed and the ratio formatted with the
+                                // invariant culture.
+                                params_list.Add(_get_sound_ratio(level).ToString(CultureInfo.InvariantCulture));
                             }
                         }
                         catch (JsonException jex)
@@ -492,10 +489,8 @@ namespace ZennoLix.Adapi20.Console
                                         {
                                             ssid = jwi.SSID;
                                             // Android returns a connected SSID wrapped in double
-                                            // quotes, which are stripped here. An empty SSID makes
-                                            // First() throw InvalidOperationException, which is
-                                            // not caught.
-                                            if(ssid.First() == '"' && ssid.Last() == '"')
+                                            // quotes, which are stripped here.
+                                            if(ssid.Length > 1 && ssid.First() == '"' && ssid.Last() == '"')
                                             {
                                                 ssid = ssid.Substring(1, ssid.Length - 2);
                                             }
@@ -643,6 +638,7 @@ namespace ZennoLix.Adapi20.Console
                 currentAppStart.uri = originalSetting.uri;
                 currentAppStart.data = originalSetting.data;
                 currentAppStart.action = originalSetting.action;
+                currentAppStart.error = originalSetting.error;
                 // support for hash map extras
                 if (originalSetting is JsonAppModeSettingWithDictExtras)
                 {
@@ -1229,11 +1225,12 @@ namespace ZennoLix.Adapi20.Console
 
         /// <summary>
         /// Lists string, string[] and value-type properties in that order, one "[name]: [value]"
-        /// line each. A null obj, a null value-type result, or an array that is not a string[]
-        /// throws.
+        /// line each. A null obj lists nothing. A null value-type result, or an array that is not
+        /// a string[], throws.
         /// </summary>
         private IEnumerable<string> _property_to_format_string(Object obj)
         {
+            if (obj == null) { return Enumerable.Empty<string>(); }
             System.Reflection.PropertyInfo[] properties = obj.GetType().GetProperties();
             var _string =
                     from pi in properties
@@ -1363,9 +1360,8 @@ namespace ZennoLix.Adapi20.Console
                         DateTime time;
                         if (DateTime.TryParse(file.modifiedDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out time) && file.downloadPath.StartsWith(g_ContentUriBase, StringComparison.Ordinal))
                         {
-                            // Replace changes every occurrence of "/user-data/", not just the
-                            // leading one.
-                            files.Add(new DeviceFile(Path.GetDirectoryName(file.downloadPath.Replace(g_ContentUriBase, "/")), Path.GetFileName(file.downloadPath), FileType.File, file.fileSize, file.transferredSize, time, file.id));
+                            // Only the leading "/user-data/" is cut off.
+                            files.Add(new DeviceFile(Path.GetDirectoryName("/" + file.downloadPath.Substring(g_ContentUriBase.Length)), Path.GetFileName(file.downloadPath), FileType.File, file.fileSize, file.transferredSize, time, file.id));
                         }
                     }
                 }
@@ -1417,7 +1413,7 @@ namespace ZennoLix.Adapi20.Console
             {
                 systemInfo.FactoryInfo = playerInfo;
             }
-            return true;
+            return systemInfo.FirmwareInfo != null || systemInfo.ModelInfo != null || systemInfo.FactoryInfo != null;
         }
 
         private bool _get_player_firmwareInfo(out PlayerFirmwareInfo firmwareInfo)

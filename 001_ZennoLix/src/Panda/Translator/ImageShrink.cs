@@ -143,7 +143,8 @@ namespace ZennoLix.Panda.Translator
         /// <param name="size">Target resolution</param>
         /// <param name="mode">Required display mode</param>
         /// <returns>
-        ///     Return TRUE if a resized image was produced, or FALSE if no resize is needed.
+        ///     Return TRUE if a resized image was produced, or FALSE if no resize is needed or
+        ///     the resized image could not be saved.
         /// </returns>
         private static bool _shrink_image(string src, ref string dest, Size size, Task.DisplayMode mode, Dictionary<ImageFormat, string> format_map)
         {
@@ -237,7 +238,7 @@ namespace ZennoLix.Panda.Translator
                     {
                         newImg.Save(dest, outFormat);
                     }
-                    catch { }
+                    catch { return false; }
                 }
             }
 

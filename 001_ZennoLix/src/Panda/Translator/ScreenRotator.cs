@@ -144,21 +144,25 @@ namespace ZennoLix.Panda.Translator
                         case TransitionType.BarWipeLeftToRight:
                             if (rotateDegree == -90) newItem.Transition.Type = TransitionType.BarWipeTopToButtom;
                             else if (rotateDegree == 90) newItem.Transition.Type = TransitionType.BarWipeBottomToTop;
+                            else if (rotateDegree == 180) newItem.Transition.Type = TransitionType.BarWipeRightToLeft;
                             newItem.Transition.ParamInt = imageItem.Transition.ParamInt;
                             break;
                         case TransitionType.BarWipeTopToButtom:
                             if (rotateDegree == -90) newItem.Transition.Type = TransitionType.BarWipeRightToLeft;
                             else if (rotateDegree == 90) newItem.Transition.Type = TransitionType.BarWipeLeftToRight;
+                            else if (rotateDegree == 180) newItem.Transition.Type = TransitionType.BarWipeBottomToTop;
                             newItem.Transition.ParamInt = imageItem.Transition.ParamInt;
                             break;
                         case TransitionType.BarWipeRightToLeft:
                             if (rotateDegree == -90) newItem.Transition.Type = TransitionType.BarWipeBottomToTop;
                             else if (rotateDegree == 90) newItem.Transition.Type = TransitionType.BarWipeTopToButtom;
+                            else if (rotateDegree == 180) newItem.Transition.Type = TransitionType.BarWipeLeftToRight;
                             newItem.Transition.ParamInt = imageItem.Transition.ParamInt;
                             break;
                         case TransitionType.BarWipeBottomToTop:
                             if (rotateDegree == -90) newItem.Transition.Type = TransitionType.BarWipeLeftToRight;
                             else if (rotateDegree == 90) newItem.Transition.Type = TransitionType.BarWipeRightToLeft;
+                            else if (rotateDegree == 180) newItem.Transition.Type = TransitionType.BarWipeTopToButtom;
                             newItem.Transition.ParamInt = imageItem.Transition.ParamInt;
                             break;
                         default:
@@ -240,6 +244,9 @@ namespace ZennoLix.Panda.Translator
         private static string rotate_image(string src_path, int degree, string dst_dir)
         {
             string dst_path = Path.Combine(dst_dir, Path.GetFileNameWithoutExtension(src_path) + "-rotate.jpg");
+            // Another source image of the same name gets a numbered name of its own.
+            for (int n = 1; System.IO.File.Exists(dst_path); n++)
+                dst_path = Path.Combine(dst_dir, Path.GetFileNameWithoutExtension(src_path) + "-" + n + "-rotate.jpg");
 
             try
             {
@@ -247,13 +254,14 @@ namespace ZennoLix.Panda.Translator
                 {
                     var size = sourceImage.Size;
                     var newDegree = degree;
-                    var canvansSize = new Size(size.Height, size.Width);
+                    // A half turn keeps the image's width and height; a quarter turn swaps them.
+                    var canvansSize = Math.Abs(newDegree) == 180 ? size : new Size(size.Height, size.Width);
 
                     using (var localSource = new Bitmap(canvansSize.Width, canvansSize.Height))
                     {
                         using (var graphics = Graphics.FromImage(localSource))
                         {
-                            graphics.TranslateTransform((float)sourceImage.Height / 2, (float)sourceImage.Width / 2);
+                            graphics.TranslateTransform((float)canvansSize.Width / 2, (float)canvansSize.Height / 2);
                             graphics.RotateTransform(-newDegree);
                             graphics.TranslateTransform(-(float)sourceImage.Width / 2, -(float)sourceImage.Height / 2);
                             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -276,7 +284,11 @@ namespace ZennoLix.Panda.Translator
                         }
                         catch
                         {
-
+                            return src_path;
+                        }
+                        finally
+                        {
+                            ep.Dispose();
                         }
 
                     }

@@ -315,13 +315,13 @@ namespace ZennoLix.Panda.Translator
                                             case TextEffect.Scroll:
                                                 var compute_d = 0;
                                                 // Animation seconds are the pixel distance travelled
-                                                // divided by pixels per second. For example, a
-                                                // 400-px-wide region with an 800-px crawl image at
-                                                // Normal speed gives (800 - 400) / 80 = 5.
+                                                // divided by pixels per second, at least 1. For
+                                                // example, a 400-px-wide region with an 800-px crawl
+                                                // image at Normal speed gives (800 - 400) / 80 = 5.
                                                 if (text.Effect == TextEffect.Crawl)
-                                                    compute_d = (img.Width - bmpCoverage.Size.Width) / interval;
+                                                    compute_d = Math.Max(1, (img.Width - bmpCoverage.Size.Width) / interval);
                                                 else if (text.Effect == TextEffect.Scroll)
-                                                    compute_d = (img.Height - bmpCoverage.Size.Height) / interval;
+                                                    compute_d = Math.Max(1, (img.Height - bmpCoverage.Size.Height) / interval);
                                                 // A user duration longer than the computed animation
                                                 // extends how long the item is shown. The animation
                                                 // itself still runs for compute_d, so the image then
@@ -352,8 +352,9 @@ namespace ZennoLix.Panda.Translator
 
                 return ret;
             }
-            catch
+            catch (Exception ex)
             {
+                Console.WriteLine("Failed to translate text: " + ex.Message);
                 return null;
             }
         }
@@ -379,13 +380,15 @@ namespace ZennoLix.Panda.Translator
             r2 = new Rectangle(rec.X * g_Ratio, rec.Y * g_Ratio, rec.Width * g_Ratio, rec.Height * g_Ratio);
 
             var bmpList = new TextImageList(saveName);
+            Font f = null;
+            StringFormat sf = null;
 
             try
             {
                 // The font is sized once for the doubled height and reused for every line and
                 // chunk.
-                var f = new Font(fontFamily, _determine_font_size(fontFamily, r2.Size.Height));
-                var sf = new StringFormat();
+                f = new Font(fontFamily, _determine_font_size(fontFamily, r2.Size.Height));
+                sf = new StringFormat();
                 sf.LineAlignment = StringAlignment.Center;
                 sf.Alignment = StringAlignment.Near;
                 Bitmap mergerBitmap = null;
@@ -414,7 +417,8 @@ namespace ZennoLix.Panda.Translator
                                     {
                                         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                                         g.Clear(backColor);
-                                        g.DrawString(line, f, new SolidBrush(foreColor), new Rectangle(0 - i, 0, cs, bmp.Height), sf);
+                                        using (var brush = new SolidBrush(foreColor))
+                                            g.DrawString(line, f, brush, new Rectangle(0 - i, 0, cs, bmp.Height), sf);
                                         g.Flush();
                                     }
                                     i += bmp.Width;
@@ -554,7 +558,8 @@ namespace ZennoLix.Panda.Translator
                                     {
                                         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                                         g.Clear(backColor);
-                                        g.DrawString(part, f, new SolidBrush(foreColor), r2, sf);
+                                        using (var brush = new SolidBrush(foreColor))
+                                            g.DrawString(part, f, brush, r2, sf);
                                         g.Flush();
                                         // The remainder is taken by the piece's actual length, so
                                         // a shortened piece leaves its tail, including the space,
@@ -628,6 +633,11 @@ namespace ZennoLix.Panda.Translator
             {
                 return new List<string>().ToArray();
             }
+            finally
+            {
+                if (f != null) f.Dispose();
+                if (sf != null) sf.Dispose();
+            }
         }
 
         /// <summary>
@@ -683,8 +693,9 @@ namespace ZennoLix.Panda.Translator
 
                 using (var bmp = new Bitmap(height * 2, height))
                 using (var g = Graphics.FromImage(bmp))
+                using (var font = new Font(family, fontsize))
                 {
-                    var caculated = g.MeasureString("fy", new Font(family, fontsize));
+                    var caculated = g.MeasureString("fy", font);
                     if (caculated.Height <= height)
                         break;
                 }
@@ -744,7 +755,7 @@ namespace ZennoLix.Panda.Translator
             /// <summary>
             /// Register single chunk data.
             /// </summary>
-            /// <param name="bmp">The data will be writed in chunks of image.</param>
+            /// <param name="bmp">The data will be writed in chunks of image; it is disposed once saved.</param>
             public void SaveBitmap(Bitmap bmp)
             {
                 // Files are named prefix.P00000.png, prefix.P00001.png, and so on, in save order.
@@ -758,6 +769,7 @@ namespace ZennoLix.Panda.Translator
                 catch
                 {
                 }
+                bmp.Dispose();
                 m_List.Add(path);
             }
         }
