@@ -32,7 +32,7 @@ namespace ZennoLix.Weblib.Tests
             Assert.NotNull(Moto.Endpoint);
         }
 
-        private static string NewBucket(params string[] keys)
+        internal static string NewBucket(params string[] keys)
         {
             string bucket = "logs-" + Guid.NewGuid().ToString("N").Substring(0, 12);
             using (var s3 = new AmazonS3Client(Key, Secret, RegionEndpoint.EUWest1))
@@ -116,7 +116,7 @@ namespace ZennoLix.Weblib.Tests
         public void DownloadC2PlaylogZipsTheLogsInRange()
         {
             const string root = "home/OEMLog/C2/user-1/";
-            string bucket = NewBucket(root + "p1/playlog_2026-12-01.log", root + "p2/playlog_2026-12-05.log", root + "p1/playlog_2026-11-01.log");
+            string bucket = NewBucket(root + "p1/playlog_2026-12-01.log", root + "p2/playlog_2026-12-05.log", root + "p1/playlog_2026-11-01.log", root + "p1/notes.txt");
             var server = new PlaylogServer(Key, Secret, RegionEndpoint.EUWest1, "user-1", bucket);
             var reports = new Reports();
 
@@ -198,6 +198,41 @@ namespace ZennoLix.Weblib.Tests
                 found = service.GetPlaylogContent(player, new Uri("http://cdn.example/a.mp4")).Result;
                 Assert.Equal(99, found.lastAccessDateTime);
                 Assert.Equal(1, found.createDateTime);
+            }
+        }
+    }
+
+    [CollectionDefinition("Local time zone", DisableParallelization = true)]
+    public class LocalTimeZone { }
+
+    /// <summary>
+    /// Runs alone, since it moves the whole process to another local time zone.
+    /// </summary>
+    [Collection("Local time zone")]
+    public class PlaylogTimeZoneTests
+    {
+        [Fact]
+        public void DownloadC2PlaylogKeepsTheLogsOfTheBoundDaysEastOfUtc()
+        {
+            Assert.NotNull(Moto.Endpoint);
+            const string root = "home/OEMLog/C2/user-1/";
+            string bucket = AwsTests.NewBucket(root + "playlog_2026-11-30.log", root + "playlog_2026-12-06.log");
+            var server = new PlaylogServer("test-key", "test-secret", RegionEndpoint.EUWest1, "user-1", bucket);
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                FileInfo zip = server.DownloadC2Playlog(new DateTime(2026, 11, 30), new DateTime(2026, 12, 6), new Progress<string>(), CancellationToken.None).Result;
+                using (ZipArchive archive = ZipFile.OpenRead(zip.FullName))
+                {
+                    Assert.Equal(new[] { "playlog_2026-11-30.log", "playlog_2026-12-06.log" }, archive.Entries.Select(e => e.FullName).OrderBy(n => n));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
     }

@@ -61,8 +61,7 @@ namespace ZennoLix.Weblib.CloudServer.AWS
         }
 
         /// <summary>
-        /// Returns null if construction throws, so callers that query through it then fail with a
-        /// null reference rather than the original error.
+        /// If construction throws, the error is printed and thrown on to the caller.
         /// </summary>
         private AmazonDynamoDBClient Client
         {
@@ -77,6 +76,7 @@ namespace ZennoLix.Weblib.CloudServer.AWS
                     catch (Exception ex)
                     {
                         Console.WriteLine("     FAILED to create a DynamoDB client; " + ex.Message);
+                        throw;
                     }
                 } 
                 return _client;

@@ -8,6 +8,7 @@ using ZennoLix.Weblib.CloudServer.Generic;
 using SignApp.Web.Logger;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -85,18 +86,20 @@ namespace ZennoLix.Weblib.CloudServer.AWS
                     progress.Report("list files...");
                     var s3objects = AWSS3Server._list_s3_object(client, _bucketName, remoteRootDir); 
                     // Log file names are expected to hold a yyyy-MM-dd style date at characters 8
-                    // to 17 of the last path segment; a shorter name makes Substring throw, while
-                    // an unparsable date just drops the file.
+                    // to 17 of the last path segment; a shorter name or an unparsable date just
+                    // drops the file.
                     var objectKeys = s3objects.Where(obj =>
                                      {
                                          var key = obj.Key;
                                          var t_str = key.Substring(key.LastIndexOf('/') + 1);
+                                         if (t_str.Length < 18) { return false; }
                                          // For a name whose characters 8 to 17 are a date such as
-                                         // 2020-01-05, this gives "2020-01-05 00:00:00Z", so both
-                                         // range bounds compare against midnight UTC of that day.
+                                         // 2020-01-05, this gives "2020-01-05 00:00:00Z", kept as
+                                         // midnight of that day, so the file's date itself is
+                                         // compared with the range bounds.
                                          var time_str = string.Format("{0} 00:00:00Z", t_str.Substring(8, 10));
                                          DateTime time;
-                                         if (!DateTime.TryParse(time_str, out time)) { return false; }
+                                         if (!DateTime.TryParse(time_str, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out time)) { return false; }
                                          return time >= startDate && time <= endDate;
                                      })
                                      .Select(obj => obj.Key);
