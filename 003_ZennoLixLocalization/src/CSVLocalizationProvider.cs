@@ -243,8 +243,8 @@ namespace ZennoLix.Localization
             for (int i = 0; i < fi.Length; ++i)
             {
                 _langFiles[i] = fi[i].Name;
-                // Cuts at the first ".csv", so "zh-CN.csv" becomes "zh-CN".
-                _langFiles[i] = _langFiles[i].Substring(0, _langFiles[i].IndexOf("." + LANG_FILE_EXT));
+                // Cuts at the first ".csv" in any case, so "zh-CN.csv" and "zh-CN.CSV" become "zh-CN".
+                _langFiles[i] = _langFiles[i].Substring(0, _langFiles[i].IndexOf("." + LANG_FILE_EXT, StringComparison.OrdinalIgnoreCase));
             }
         }
         private void _loadLangFileToDic(ref Dictionary<string, string> dic, CultureInfo lang)

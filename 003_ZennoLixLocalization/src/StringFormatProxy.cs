@@ -21,7 +21,7 @@ namespace ZennoLix.Localization
             typeof(object),
             typeof(StringFormatProxy),
             new PropertyMetadata(
-                "{0}",
+                null,
                 new PropertyChangedCallback(DataChanged)));
         /// <summary>
         /// Output only: it has no change callback and holds null until StringFormat or Value first
