@@ -18,8 +18,8 @@ namespace ZennoLix.Weblib.Tests
 {
     public class AwsTests
     {
-        private const string Key = "test-key";
-        private const string Secret = "test-secret";
+        internal const string Key = "test-key";
+        internal const string Secret = "test-secret";
 
         private class Reports : IProgress<string>
         {
@@ -217,7 +217,7 @@ namespace ZennoLix.Weblib.Tests
             Assert.NotNull(Moto.Endpoint);
             const string root = "home/OEMLog/C2/user-1/";
             string bucket = AwsTests.NewBucket(root + "playlog_2026-11-30.log", root + "playlog_2026-12-06.log");
-            var server = new PlaylogServer("test-key", "test-secret", RegionEndpoint.EUWest1, "user-1", bucket);
+            var server = new PlaylogServer(AwsTests.Key, AwsTests.Secret, RegionEndpoint.EUWest1, "user-1", bucket);
             string zone = Environment.GetEnvironmentVariable("TZ");
             Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
             TimeZoneInfo.ClearCachedData();
