@@ -171,46 +171,46 @@ namespace ZennoLix.Panda.Translator
                             break;
                     }
 
-                    IAnimation anAim = imageItem as IAnimation;
-                    IAnimation anBim = newItem as IAnimation;
-                    if (anAim != null && anBim != null && anAim.Animation.Attribute != AnimationAttribute.NONE)
+                    IAnimation origAnimated = imageItem as IAnimation;
+                    IAnimation newAnimated = newItem as IAnimation;
+                    if (origAnimated != null && newAnimated != null && origAnimated.Animation.Attribute != AnimationAttribute.NONE)
                     {
                         if (rotateDegree == -90)
                         {
-                            if (anAim.Animation.Attribute == AnimationAttribute.Top)
+                            if (origAnimated.Animation.Attribute == AnimationAttribute.Top)
                             {
-                                anBim.Animation.Attribute = AnimationAttribute.Left;
-                                anBim.Animation.FromPosition = anAim.Animation.ToPosition;
-                                anBim.Animation.ToPosition = 0;
-                                anBim.Animation.StartTime = anAim.Animation.StartTime;
-                                anBim.Animation.Duration = anAim.Animation.Duration;
+                                newAnimated.Animation.Attribute = AnimationAttribute.Left;
+                                newAnimated.Animation.FromPosition = origAnimated.Animation.ToPosition;
+                                newAnimated.Animation.ToPosition = 0;
+                                newAnimated.Animation.StartTime = origAnimated.Animation.StartTime;
+                                newAnimated.Animation.Duration = origAnimated.Animation.Duration;
                             }
-                            else if (anAim.Animation.Attribute == AnimationAttribute.Left)
+                            else if (origAnimated.Animation.Attribute == AnimationAttribute.Left)
                             {
-                                anBim.Animation.Attribute = AnimationAttribute.Top;
-                                anBim.Animation.FromPosition = anAim.Animation.FromPosition;
-                                anBim.Animation.ToPosition = anAim.Animation.ToPosition;
-                                anBim.Animation.StartTime = anAim.Animation.StartTime;
-                                anBim.Animation.Duration = anAim.Animation.Duration;
+                                newAnimated.Animation.Attribute = AnimationAttribute.Top;
+                                newAnimated.Animation.FromPosition = origAnimated.Animation.FromPosition;
+                                newAnimated.Animation.ToPosition = origAnimated.Animation.ToPosition;
+                                newAnimated.Animation.StartTime = origAnimated.Animation.StartTime;
+                                newAnimated.Animation.Duration = origAnimated.Animation.Duration;
                             }
                         }
                         else if (rotateDegree == 90)
                         {
-                            if (anAim.Animation.Attribute == AnimationAttribute.Top)
+                            if (origAnimated.Animation.Attribute == AnimationAttribute.Top)
                             {
-                                anBim.Animation.Attribute = AnimationAttribute.Left;
-                                anBim.Animation.FromPosition = anAim.Animation.FromPosition;
-                                anBim.Animation.ToPosition = anAim.Animation.ToPosition;
-                                anBim.Animation.StartTime = anAim.Animation.StartTime;
-                                anBim.Animation.Duration = anAim.Animation.Duration;
+                                newAnimated.Animation.Attribute = AnimationAttribute.Left;
+                                newAnimated.Animation.FromPosition = origAnimated.Animation.FromPosition;
+                                newAnimated.Animation.ToPosition = origAnimated.Animation.ToPosition;
+                                newAnimated.Animation.StartTime = origAnimated.Animation.StartTime;
+                                newAnimated.Animation.Duration = origAnimated.Animation.Duration;
                             }
-                            else if (anAim.Animation.Attribute == AnimationAttribute.Left)
+                            else if (origAnimated.Animation.Attribute == AnimationAttribute.Left)
                             {
-                                anBim.Animation.Attribute = AnimationAttribute.Top;
-                                anBim.Animation.FromPosition = anAim.Animation.ToPosition;
-                                anBim.Animation.ToPosition = 0;
-                                anBim.Animation.StartTime = anAim.Animation.StartTime;
-                                anBim.Animation.Duration = anAim.Animation.Duration;
+                                newAnimated.Animation.Attribute = AnimationAttribute.Top;
+                                newAnimated.Animation.FromPosition = origAnimated.Animation.ToPosition;
+                                newAnimated.Animation.ToPosition = 0;
+                                newAnimated.Animation.StartTime = origAnimated.Animation.StartTime;
+                                newAnimated.Animation.Duration = origAnimated.Animation.Duration;
                             }
                         }
                     }
@@ -253,16 +253,15 @@ namespace ZennoLix.Panda.Translator
                 using (var sourceImage = new Bitmap(src_path))
                 {
                     var size = sourceImage.Size;
-                    var newDegree = degree;
                     // A half turn keeps the image's width and height; a quarter turn swaps them.
-                    var canvansSize = Math.Abs(newDegree) == 180 ? size : new Size(size.Height, size.Width);
+                    var canvasSize = Math.Abs(degree) == 180 ? size : new Size(size.Height, size.Width);
 
-                    using (var localSource = new Bitmap(canvansSize.Width, canvansSize.Height))
+                    using (var canvas = new Bitmap(canvasSize.Width, canvasSize.Height))
                     {
-                        using (var graphics = Graphics.FromImage(localSource))
+                        using (var graphics = Graphics.FromImage(canvas))
                         {
-                            graphics.TranslateTransform((float)canvansSize.Width / 2, (float)canvansSize.Height / 2);
-                            graphics.RotateTransform(-newDegree);
+                            graphics.TranslateTransform((float)canvasSize.Width / 2, (float)canvasSize.Height / 2);
+                            graphics.RotateTransform(-degree);
                             graphics.TranslateTransform(-(float)sourceImage.Width / 2, -(float)sourceImage.Height / 2);
                             graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                             graphics.DrawImage(sourceImage, 0, 0, size.Width, size.Height);
@@ -280,7 +279,7 @@ namespace ZennoLix.Panda.Translator
 
                         try
                         {
-                            localSource.Save(dst_path, info, ep);
+                            canvas.Save(dst_path, info, ep);
                         }
                         catch
                         {
