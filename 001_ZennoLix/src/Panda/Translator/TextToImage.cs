@@ -84,15 +84,16 @@ namespace ZennoLix.Panda.Translator
                     }
                 }
 
-                // l0 holds a copy of the original items while l1 is emptied and rebuilt in
-                // converted form. l0 is removed from the pool once this playlist is finished.
+                // combinePlaylist holds a copy of the original items while playlist is emptied and
+                // rebuilt in converted form. combinePlaylist is removed from the pool once this
+                // playlist is finished.
                 foreach (var list in source.PlaylistPool.PlaylistsCopy)
                 {
-                    var l0 = ret.PlaylistPool.NewPlaylist();
+                    var combinePlaylist = ret.PlaylistPool.NewPlaylist();
                     foreach (var item in list.PlayitemsCopy)
-                        l0.AddPlayitem(item);
-                    var l1 = ret.PlaylistPool.SelectPlaylist(list.UUID);
-                    l1.RemoveAllPlayitem();
+                        combinePlaylist.AddPlayitem(item);
+                    var playlist = ret.PlaylistPool.SelectPlaylist(list.UUID);
+                    playlist.RemoveAllPlayitem();
 
                     foreach (var item in list.PlayitemsCopy)
                     {
@@ -100,7 +101,7 @@ namespace ZennoLix.Panda.Translator
                         // list.
                         if (item.Type != PlayitemType.Text)
                         {
-                            l1.AddPlayitem(item);
+                            playlist.AddPlayitem(item);
                             continue;
                         }
 
@@ -122,7 +123,7 @@ namespace ZennoLix.Panda.Translator
                             }
                         }
                         var text = (TextPlayitem) item;
-                        var lines = _text_pre_proess(text.Content.FilePath, text.Effect == TextEffect.Crawl);
+                        var lines = _text_pre_process(text.Content.FilePath, text.Effect == TextEffect.Crawl);
 
                         if (convent == TextConvent.Widget) // text -> smp widget
                         {
@@ -135,7 +136,7 @@ namespace ZennoLix.Panda.Translator
                                         sb.Append("\n");
                                     sb.Append(s);
                                 }
-                                var widget = (InternalPlayitem) l1.AddPlayitem(PlayitemType.Internal);
+                                var widget = (InternalPlayitem) playlist.AddPlayitem(PlayitemType.Internal);
                                 widget.InternalPlayitemType = InternalPlayitemType.Widget;
                                 widget.TypeId = id;
                                 widget.SetMetaValue("lines", sb.ToString());
@@ -164,7 +165,7 @@ namespace ZennoLix.Panda.Translator
                                         // This lead-in grows with how many characters fit across
                                         // the region, so the crawl time also covers the text
                                         // entering and leaving a wide region.
-                                        var additional = ((double) bmpCoverage.Size.Width / (double) bmpCoverage.Size.Height) * g_RatioWordCount;
+                                        var additional = ((double) bmpCoverage.Size.Width / bmpCoverage.Size.Height) * g_RatioWordCount;
                                         // Crawl time is the character count plus one extra count
                                         // per CJK character (each treated as two characters wide),
                                         // plus a lead-in derived from the region's aspect ratio,
@@ -195,13 +196,13 @@ namespace ZennoLix.Panda.Translator
                             // text content, font, colours, region size and effect. Items sharing
                             // all of them reuse one set of image files; speed and duration are not
                             // part of the key because they only affect playitem timing.
-                            var cache = text.Content.UUID.ToString() + text.FontFamily.ToString() + text.Foreground.ToArgb() + text.Background.ToArgb() + bmpCoverage.Size.Width.ToString() + bmpCoverage.Size.Height.ToString() + text.Effect.ToString();
+                            var cacheKey = text.Content.UUID.ToString() + text.FontFamily.ToString() + text.Foreground.ToArgb() + text.Background.ToArgb() + bmpCoverage.Size.Width.ToString() + bmpCoverage.Size.Height.ToString() + text.Effect.ToString();
                             // The file prefix uses the content file name plus the first four
                             // characters of the item UUID.
-                            if (!bmp_cache.ContainsKey(cache))
-                                bmp_cache.Add(cache, _strings_to_image(lines, text.FontFamily, text.Foreground, text.Background, new Rectangle(Point.Empty, bmpCoverage.Size), text.Effect, family, Path.Combine(temp.FullName, text.Content.FileName + "." + text.UUID.ToString().Substring(0, 4))));
+                            if (!bmp_cache.ContainsKey(cacheKey))
+                                bmp_cache.Add(cacheKey, _strings_to_image(lines, text.FontFamily, text.Foreground, text.Background, new Rectangle(Point.Empty, bmpCoverage.Size), text.Effect, family, Path.Combine(temp.FullName, text.Content.FileName + "." + text.UUID.ToString().Substring(0, 4))));
 
-                            var bmps = new List<string>(bmp_cache[cache]);
+                            var bmps = new List<string>(bmp_cache[cacheKey]);
 
                             // On SMP862X, scrolling and crawling are done with push transitions
                             // between images rather than with animation.
@@ -212,7 +213,7 @@ namespace ZennoLix.Panda.Translator
                                     case TextEffect.Crawl:
                                         foreach (var bmp in bmps)
                                         {
-                                            var playitem = (ImagePlayitem) l1.AddPlayitem(bmp);
+                                            var playitem = (ImagePlayitem) playlist.AddPlayitem(bmp);
                                             playitem.Transition.Type = TransitionType.PushLeft;
                                             switch (text.Speed)
                                             {
@@ -235,7 +236,7 @@ namespace ZennoLix.Panda.Translator
                                     case TextEffect.Scroll:
                                         foreach (var bmp in bmps)
                                         {
-                                            var playitem = (ImagePlayitem) l1.AddPlayitem(bmp);
+                                            var playitem = (ImagePlayitem) playlist.AddPlayitem(bmp);
                                             // Scroll uses the same speed table as crawl but pushes
                                             // from the top.
                                             playitem.Transition.Type = TransitionType.PushTop;
@@ -260,7 +261,7 @@ namespace ZennoLix.Panda.Translator
                                     default:
                                         foreach (var bmp in bmps)
                                         {
-                                            var playitem = (ImagePlayitem) l1.AddPlayitem(bmp);
+                                            var playitem = (ImagePlayitem) playlist.AddPlayitem(bmp);
                                             if (text.Duration != Playitem.NullDuration)
                                                 playitem.Duration = text.Duration;
                                         }
@@ -297,7 +298,7 @@ namespace ZennoLix.Panda.Translator
                                     }
                                 foreach (var bmp in bmps)
                                 {
-                                    var playitem = l1.AddPlayitem(bmp) as ImagePlayitem;
+                                    var playitem = playlist.AddPlayitem(bmp) as ImagePlayitem;
                                     // A failed cast stops adding the remaining images for this
                                     // item; images already added are kept.
                                     if (playitem == null) break;
@@ -347,7 +348,7 @@ namespace ZennoLix.Panda.Translator
                     }
                     // The temporary copy is dropped from the pool, so the result keeps only the
                     // rebuilt playlists.
-                    ret.PlaylistPool.RemovePlaylist(l0);
+                    ret.PlaylistPool.RemovePlaylist(combinePlaylist);
                 }
 
                 return ret;
@@ -376,8 +377,7 @@ namespace ZennoLix.Panda.Translator
         {
             // Everything is drawn at g_Ratio times the region size, then halved by _downscale_bmp,
             // giving smoother anti-aliased text at the target size.
-            var r2 = rec;
-            r2 = new Rectangle(rec.X * g_Ratio, rec.Y * g_Ratio, rec.Width * g_Ratio, rec.Height * g_Ratio);
+            var r2 = new Rectangle(rec.X * g_Ratio, rec.Y * g_Ratio, rec.Width * g_Ratio, rec.Height * g_Ratio);
 
             var bmpList = new TextImageList(saveName);
             Font f = null;
@@ -641,12 +641,12 @@ namespace ZennoLix.Panda.Translator
         }
 
         /// <summary>
-        /// Pre proess strings text.
+        /// Pre process strings text.
         /// </summary>
         /// <param name="path">Text file path.</param>
         /// <param name="single_line">For Crawl.</param>
         /// <returns></returns>
-        static string[] _text_pre_proess(string path, bool single_line)
+        static string[] _text_pre_process(string path, bool single_line)
         {
             var v = new List<string>();
             var f = new FileInfo(path);
@@ -689,14 +689,14 @@ namespace ZennoLix.Panda.Translator
             // fits, the size from the last divisor tried is returned.
             for (double i = 1.5; i < 2.5; i += 0.1)
             {
-                fontsize = (float) ((double) height / i);
+                fontsize = (float) (height / i);
 
                 using (var bmp = new Bitmap(height * 2, height))
                 using (var g = Graphics.FromImage(bmp))
                 using (var font = new Font(family, fontsize))
                 {
-                    var caculated = g.MeasureString("fy", font);
-                    if (caculated.Height <= height)
+                    var calculated = g.MeasureString("fy", font);
+                    if (calculated.Height <= height)
                         break;
                 }
             }
