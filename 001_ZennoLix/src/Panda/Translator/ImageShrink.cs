@@ -170,8 +170,8 @@ namespace ZennoLix.Panda.Translator
                 }
 
                 bool isCut = false;
-                double wratio = (double)srcImg.Width / (double)size.Width;
-                double hratio = (double)srcImg.Height / (double)size.Height;
+                double wratio = (double)srcImg.Width / size.Width;
+                double hratio = (double)srcImg.Height / size.Height;
                 Rectangle srect = new Rectangle(0, 0, srcImg.Width, srcImg.Height);
                 Rectangle drect = new Rectangle(0, 0, size.Width, size.Height);
 
@@ -198,7 +198,7 @@ namespace ZennoLix.Panda.Translator
                         break;
 
                     case Task.DisplayMode.Slice:
-                        if ((double)srcImg.Width * (double)srcImg.Height / size.Width / size.Height <= 1 + SHRINK_RATIO)
+                        if ((double)srcImg.Width * srcImg.Height / size.Width / size.Height <= 1 + SHRINK_RATIO)
                             break;
 
                         isCut = true;
