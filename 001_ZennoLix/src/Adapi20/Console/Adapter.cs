@@ -18,11 +18,10 @@ namespace ZennoLix.Adapi20.Console
     {
         public static Adapter Create(string host, int port)
         {
-            Adapter new_adapter = new Adapter() 
+            return new Adapter() 
             {
                 m_uri = new AdUri() { Host=host, Port= port },
             };
-            return new_adapter;
         }
         /// <summary>
         /// Two-stage login. It first tries an empty password, so a player with no password set logs
@@ -836,7 +835,7 @@ namespace ZennoLix.Adapi20.Console
             string response = null;
             {
                 const string key_contentUrl = "content.serverUrl";
-                const string key_bootworkServer = "content.bootFromServer";
+                const string key_bootFromServer = "content.bootFromServer";
                 var server_url = settings.FirstOrDefault(s => (s.Key == key_contentUrl));
                 // Without the key, FirstOrDefault returns the default pair, with a null key and
                 // value.
@@ -865,9 +864,9 @@ namespace ZennoLix.Adapi20.Console
                         return false;
                     }
                     settings.Remove(key_contentUrl);
-                    if (settings.ContainsKey(key_bootworkServer))
+                    if (settings.ContainsKey(key_bootFromServer))
                     {
-                        settings.Remove(key_bootworkServer);
+                        settings.Remove(key_bootFromServer);
                     }
                 }
                 // If only the server URL was given, nothing remains to send and the call counts as
@@ -943,7 +942,6 @@ namespace ZennoLix.Adapi20.Console
                     return false;
                 }
                 string response = string.Empty;
-                response = string.Empty;
                 string post = String.Format("{{\"updatePackage\":\"adapi:localhost:v2/files/{0}\"}}", d.Id);
                 if (_try_send_http_post(m_uri.installSystemUpdate, post, ref response) == HttpStatusCode.OK)
                 {
@@ -1614,7 +1612,7 @@ namespace ZennoLix.Adapi20.Console
         }
         private bool _switch_start()
         {
-            JsonAppModeSetting apps_fallback = new JsonAppModeSetting();
+            JsonAppModeSetting switch_result = new JsonAppModeSetting();
             string post_content = "mode=start&ifModifiedSince=";
             string response = string.Empty;
             if (_try_send_http_post(m_uri.SwitchApp, post_content, ref response) != HttpStatusCode.OK || response == null)
@@ -1623,7 +1621,7 @@ namespace ZennoLix.Adapi20.Console
             }
             try
             {
-                apps_fallback = JsonConvert.DeserializeObject<JsonAppModeSetting>(response, new JsonSerializerSettings()
+                switch_result = JsonConvert.DeserializeObject<JsonAppModeSetting>(response, new JsonSerializerSettings()
                 {
                     Converters =
                     {
@@ -1635,7 +1633,7 @@ namespace ZennoLix.Adapi20.Console
             {
                 return false;
             }
-            if (!apps_fallback.IsValid())
+            if (!switch_result.IsValid())
             {
                 return false;
             }
@@ -1686,9 +1684,7 @@ namespace ZennoLix.Adapi20.Console
         /// </summary>
         private double _get_sound_ratio(double x)
         {
-            // This must match ANDROID_MAX_AUDIO_INDEX so that the full index of 15 maps to a ratio
-            // of 1.0.
-            double max_sound_index = 15.0;
+            double max_sound_index = ANDROID_MAX_AUDIO_INDEX;
             return (_get_sound_index(x)/max_sound_index);
         }
         private int _get_sound_index(double x)
