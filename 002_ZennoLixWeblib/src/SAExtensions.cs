@@ -63,11 +63,11 @@ namespace ZennoLix.Weblib
 		{
 			int countOfGenericParameters = 0;
 			// A name without a backtick suffix is returned unchanged and consumes no arguments.
-			var genericParmetersMatch = Regex.Match(name, @"^(.*)`([0-9]+)$", RegexOptions.Compiled);
-			if (genericParmetersMatch.Success)
+			var genericParametersMatch = Regex.Match(name, @"^(.*)`([0-9]+)$", RegexOptions.Compiled);
+			if (genericParametersMatch.Success)
 			{
-				countOfGenericParameters = Convert.ToInt32(genericParmetersMatch.Groups[2].Value);
-				var combinedName = genericParmetersMatch.Groups[1].Value + "<" + String.Join(",", additionalGenericParameters.Skip(additionalGenericParameters.Length - countOfGenericParameters).Take(countOfGenericParameters).Select((item) => GetFullName(item)).ToArray()) + ">";
+				countOfGenericParameters = Convert.ToInt32(genericParametersMatch.Groups[2].Value);
+				var combinedName = genericParametersMatch.Groups[1].Value + "<" + String.Join(",", additionalGenericParameters.Skip(additionalGenericParameters.Length - countOfGenericParameters).Take(countOfGenericParameters).Select((item) => GetFullName(item)).ToArray()) + ">";
 				additionalGenericParameters = additionalGenericParameters.Take(additionalGenericParameters.Length - countOfGenericParameters).ToArray();
 				return combinedName;
 			}

@@ -200,9 +200,9 @@ namespace ZennoLix.Weblib.CloudServer.AWS
         {
             using (var context = new DynamoDBContext(Client))
             {
-                var stype = context.CreateBatchWrite<PlayerContent>();
-                stype.AddPutItems(contents);
-                return stype.ExecuteAsync();
+                var batchWrite = context.CreateBatchWrite<PlayerContent>();
+                batchWrite.AddPutItems(contents);
+                return batchWrite.ExecuteAsync();
             }
         }
     }
