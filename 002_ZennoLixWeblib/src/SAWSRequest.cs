@@ -35,7 +35,7 @@ namespace ZennoLix.Weblib
 		internal TimeSpan?    WaitTimeout { get; set; }
 		internal SAWSCookie[] Cookie { get; set; }
 		internal object      AdditionalData { get; set; }
-		internal string Protocal { get; set; }
+		internal string Protocol { get; set; }
 		internal string AuthToken { get; set; }
 		internal string APPID { get; set; }
 
@@ -55,7 +55,7 @@ namespace ZennoLix.Weblib
 			this.AcceptMediaType.Add("application/json");
 
 			//new code for WebService
-            this.Protocal = "http"; //default
+            this.Protocol = "http"; //default
             this.AuthToken = null;
             this.APPID = null;
 		}

@@ -38,7 +38,7 @@ namespace ZennoLix.Weblib
 		{
 			var result = new SAWSResponse();
 			string content = null;
-			var uri = new UriBuilder(request.Protocal, request.Host, request.Port, request.RequestUri);
+			var uri = new UriBuilder(request.Protocol, request.Host, request.Port, request.RequestUri);
 			if (!string.IsNullOrEmpty(request.QueryString))
 			{
 				uri.Query = request.QueryString;

@@ -105,7 +105,7 @@ namespace ZennoLix.Weblib.Tests
             Assert.Equal("ZennoLixCare.screenshot.long", (string)Care.Server.Tasks.Single(t => (string)t["taskID"] == task.taskID)["taskAction"]);
 
             string appToken = CreateApplicationTokenV1Adapter.Send().Data.data.token;
-            var reply = SetVirtualDeviceTaskAdapter.SetVirutalDeviceTask(appToken, "vd-2", TaskActionID.ChangeConfiguration,
+            var reply = SetVirtualDeviceTaskAdapter.SetVirtualDeviceTask(appToken, "vd-2", TaskActionID.ChangeConfiguration,
                 taskParams: new Dictionary<string, object> { { "retryTimes", 9 }, { "configuration", "night" } });
             string taskID = reply.Data.data.taskID;
             Assert.StartsWith("task-", taskID);
@@ -119,7 +119,7 @@ namespace ZennoLix.Weblib.Tests
         public void RefusedArgumentsCredentialsTokensAndErrorStatuses()
         {
             Assert.Throws<ArgumentNullException>(() => CreateSuperTokenV1Adapter.Send("root", ""));
-            Assert.Throws<ArgumentNullException>(() => SetVirtualDeviceTaskAdapter.SetVirutalDeviceTask("token", null, TaskActionID.UpdateCloudContent));
+            Assert.Throws<ArgumentNullException>(() => SetVirtualDeviceTaskAdapter.SetVirtualDeviceTask("token", null, TaskActionID.UpdateCloudContent));
             Assert.Throws<NotImplementedException>(() => SetTaskV1Adapter.Send("vd-1", "pair-1", "token", (TaskActionID)99));
 
             var wrongPassword = CreateUserTokenV1Adapter.Send("shop", "guess");

@@ -38,7 +38,7 @@ namespace ZennoLix.Weblib.ZennoLixCare
         /// <param name="resourceData">information data belongs to the task (optional)</param>
         /// <param name="taskParams">additional key/value pairs for specific task; keys already present are not overwritten (optional)</param>
         /// <returns>SAWSResponse</returns>
-        public static SAWSResponse SetVirutalDeviceTask(
+        public static SAWSResponse SetVirtualDeviceTask(
             string applicationToken,
             string virtualDeviceID,
             TaskActionID action,
@@ -108,7 +108,7 @@ namespace ZennoLix.Weblib.ZennoLixCare
             // constant.
             return SendRequestAsync(new SAWSRequest()
             {
-                Protocal = ZennoLixCareConstants.IADEACARE_API_SERVER.Scheme,
+                Protocol = ZennoLixCareConstants.IADEACARE_API_SERVER.Scheme,
                 Host = ZennoLixCareConstants.IADEACARE_API_SERVER.Host,
                 Port = Convert.ToUInt16(ZennoLixCareConstants.IADEACARE_API_SERVER.Port),
                 Method = HttpMethod.Post,

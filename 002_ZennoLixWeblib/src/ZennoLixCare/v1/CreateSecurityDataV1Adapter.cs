@@ -40,7 +40,7 @@ namespace ZennoLix.Weblib.ZennoLixCare.v1
             // securityDataID is appended to the path without escaping.
             return SendRequestAsync(new SAWSRequest
             {
-                Protocal = ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Scheme,
+                Protocol = ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Scheme,
                 Host = ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Host,
                 Port = Convert.ToUInt16(ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Port),
                 Method = HttpMethod.Get,

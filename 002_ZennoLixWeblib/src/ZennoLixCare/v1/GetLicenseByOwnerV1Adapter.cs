@@ -51,7 +51,7 @@ namespace ZennoLix.Weblib.ZennoLixCare.v1
             // Same server, timeout and app ID as the other v1 calls. Only the path differs.
             return SendRequestAsync(new SAWSRequest
             {
-                Protocal = ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Scheme,
+                Protocol = ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Scheme,
                 Host = ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Host,
                 Port = Convert.ToUInt16(ZennoLixCareConstantsV1.IADEACARE_API_SERVER.Port),
                 Method = HttpMethod.Post,
